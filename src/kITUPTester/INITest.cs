@@ -40,7 +40,7 @@ namespace kITUPTester
         }
         private void DoTest(string test)
         {
-            string testName = test.Substring(test.LastIndexOf('\\') + 1);
+            string testName = Path.GetFileName(test);
             if (testName.Length > 0) if (testName[0] == '!') return;
             Console.Write(testName + ": ");
             bool doCheckPreset = false;

@@ -17,7 +17,7 @@ namespace kITUPTester
         {
             Console.WriteLine("kIT Universal Presets Tester v{0} - MelmeVan 2013", Assembly.GetExecutingAssembly().GetName().Version);
             APP_PATH = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            kITUP_PATH = APP_PATH + "\\kITUP.exe";
+            kITUP_PATH = Path.Combine(APP_PATH, "kITUP.exe");
             if (!CheckUP())
             {
                 Console.ForegroundColor = ConsoleColor.Red;
@@ -26,8 +26,8 @@ namespace kITUPTester
             else
             {
                 List<UPTest> t = new List<UPTest>();
-                t.Add(new INITest(kITUP_PATH,APP_PATH+"\\INITests"));
-                t.Add(new REGTest(kITUP_PATH, APP_PATH + "\\REGTests"));
+                t.Add(new INITest(kITUP_PATH,Path.Combine(APP_PATH, "INITests")));
+                t.Add(new REGTest(kITUP_PATH, Path.Combine(APP_PATH, "REGTests")));
                 foreach (UPTest test in t)
                     test.BeginTest();
                 UPTest.WriteFailedTests();

@@ -48,7 +48,7 @@ namespace kITUPTester
 
         private void DoTest(string test)
         {
-            string testName = test.Substring(test.LastIndexOf('\\') + 1);
+            string testName = Path.GetFileName(test);
             if (testName.Length > 0)
                 if (testName[0] == '!') // test ignored via special char
                     return;
@@ -133,8 +133,8 @@ namespace kITUPTester
         {
             string REG_HEADER = "Windows Registry Editor Version 5.00";
 
-            string output = Environment.GetEnvironmentVariable("temp") + "\\kITUPTester_full.reg";
-            string tempReg = Environment.GetEnvironmentVariable("temp") + "\\kITUPTester_export.reg";
+            string output = Path.Combine(Path.GetTempPath(), "kITUPTester_full.reg");
+            string tempReg = Path.Combine(Path.GetTempPath(), "kITUPTester_export.reg");
 
             try { File.Delete(output); }
             catch { }
