@@ -54,12 +54,12 @@ namespace kITUPTester
         private static Regex P_VAL_DEF = new Regex(@"^(.*?)@=(.*?)$");
 
         private static Regex V_STRING = new Regex(@"^(.*?)""(.*?)""=""(.*?)""$");
-        private static Regex V_DWORD = new Regex(@"^(.*?)""(.*?)""=dword:(\d+)$");
+        private static Regex V_DWORD = new Regex(@"^(.*?)""(.*?)""=dword:([0-9A-Fa-f]+)$");
         private static Regex V_HEX = new Regex(@"^(.*?)""(.*?)""=hex:(.*?)$");
         private static Regex V_HEX_EXT = new Regex(@"^(.*?)""(.*?)""=hex\((.*?)\):(.*?)$");
 
         private static Regex V_STRING_DEF = new Regex(@"^(.*?)@=""(.*?)""$");
-        private static Regex V_DWORD_DEF = new Regex(@"^(.*?)@=dword:(\d+)$");
+        private static Regex V_DWORD_DEF = new Regex(@"^(.*?)@=dword:([0-9A-Fa-f]+)$");
         private static Regex V_HEX_DEF = new Regex(@"^(.*?)@=hex:(.*?)$");
         private static Regex V_HEX_EXT_DEF = new Regex(@"^(.*?)@=hex\((.*?)\):(.*?)$");
         #endregion
@@ -146,7 +146,7 @@ namespace kITUPTester
                 ps = V_DWORD.Match(line);
                 p.ParamKind = RegistryValueKind.DWord;
                 p.Param = ps.Groups[2].Value;
-                p.Value = Convert.ToInt32(ps.Groups[3].Value);
+                p.Value = Convert.ToInt32(ps.Groups[3].Value, 16);
             }
             else if (V_HEX.IsMatch(line))
             {
@@ -187,7 +187,7 @@ namespace kITUPTester
                 ps = V_DWORD_DEF.Match(line);
                 p.ParamKind = RegistryValueKind.DWord;
                 p.DefParam = true;
-                p.Value = Convert.ToInt32(ps.Groups[2].Value);
+                p.Value = Convert.ToInt32(ps.Groups[2].Value, 16);
             }
             else if (V_HEX_DEF.IsMatch(line))
             {

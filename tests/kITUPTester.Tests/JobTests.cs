@@ -9,8 +9,8 @@ namespace kITUPTester.Tests
     public class JobTests
     {
         const string KEY = @"HKEY_CURRENT_USER\Software\kITUPTesterTest";
-        const string REG_PRESET = "[rm|" + KEY + "]\n\"Str\"=\"text\"\n\"Num\"=dword:16\n@=\"def\"\n";
-        const string REG_CHECK = "Windows Registry Editor Version 5.00\n\n[" + KEY + "]\n@=\"def\"\n\"Num\"=dword:00000010\n\"Str\"=\"text\"\n";
+        const string REG_PRESET = "[rm|" + KEY + "]\n\"Str\"=\"text\"\n\"Num\"=dword:0000001a\n@=\"def\"\n";
+        const string REG_CHECK = "Windows Registry Editor Version 5.00\n\n[" + KEY + "]\n@=\"def\"\n\"Num\"=dword:0000001a\n\"Str\"=\"text\"\n";
 
         // Lays out a folder as a user does: the tester, kITUP.exe and the registry stand-ins side by side.
         static string Layout(bool withUP)

@@ -17,9 +17,9 @@ namespace kITUPTester.Tests
         public void ParsePresetReadsEachValueForm()
         {
             List<RegistryTools.PresetValue> v = Parse("[rm|HKEY_CURRENT_USER\\Software\\T]\n"
-                + "\"S\"=\"text\"\n\"D\"=dword:42\n\"B\"=hex:01,ff\n"
+                + "\"S\"=\"text\"\n\"D\"=dword:0000002a\n\"B\"=hex:01,ff\n"
                 + "\"E\"=hex(2):61,00,62,00,00,00\n\"M\"=hex(7):61,00,00,00,62,00,00,00,00,00\n"
-                + "\"Q\"=hex(b):02,01,00,00,00,00,00,00\n@=\"def\"\n")[0].ValueList;
+                + "\"Q\"=hex(b):02,01,00,00,00,00,00,00\n@=dword:ffffffff\n")[0].ValueList;
             Assert.Equal(7, v.Count);
             Assert.Equal(new object[] { "S", RegistryValueKind.String, "text" }, new[] { v[0].Param, v[0].ParamKind, v[0].Value });
             Assert.Equal(new object[] { "D", RegistryValueKind.DWord, 42 }, new[] { v[1].Param, v[1].ParamKind, v[1].Value });
@@ -28,7 +28,7 @@ namespace kITUPTester.Tests
             Assert.Equal(new object[] { RegistryValueKind.MultiString, new[] { "a", "b" } }, new[] { v[4].ParamKind, v[4].Value });
             Assert.Equal(new object[] { RegistryValueKind.QWord, 258L }, new[] { v[5].ParamKind, v[5].Value });
             Assert.True(v[6].DefParam);
-            Assert.Equal("def", v[6].Value);
+            Assert.Equal(-1, v[6].Value);
         }
 
         [Fact]
