@@ -78,24 +78,24 @@ namespace kITUPTester
                 if (S_NAME_DOUBLE.IsMatch(l))
                 {
                     Match s = S_NAME_DOUBLE.Match(l);
-                    PresetSection SectionName = new PresetSection();
-                    SectionName.ValueList = new List<PresetValue>();
-                    SectionName.Operation = s.Groups[2].Value[0];
-                    SectionName.Key = s.Groups[4].Value;
-                    SectionName.SecondKey = s.Groups[6].Value;
-                    SectionName.IsKeyDefined = !(SectionName.Key.Length == 0);
-                    SectionName.IsSecondKeyDefined = !(SectionName.SecondKey.Length == 0);
-                    SectionList.Add(SectionName);
+                    PresetSection Section = new PresetSection();
+                    Section.ValueList = new List<PresetValue>();
+                    Section.Operation = s.Groups[2].Value[0];
+                    Section.Key = s.Groups[4].Value;
+                    Section.SecondKey = s.Groups[6].Value;
+                    Section.IsKeyDefined = !(Section.Key.Length == 0);
+                    Section.IsSecondKeyDefined = !(Section.SecondKey.Length == 0);
+                    SectionList.Add(Section);
                 }
                 else if (S_NAME.IsMatch(l))
                 {
                     Match s = S_NAME.Match(l);
-                    PresetSection SectionName = new PresetSection();
-                    SectionName.ValueList = new List<PresetValue>();
-                    SectionName.Operation = s.Groups[2].Value[0];
-                    SectionName.Key = s.Groups[4].Value;
-                    SectionName.IsKeyDefined = !(SectionName.Key.Length == 0);
-                    SectionList.Add(SectionName);
+                    PresetSection Section = new PresetSection();
+                    Section.ValueList = new List<PresetValue>();
+                    Section.Operation = s.Groups[2].Value[0];
+                    Section.Key = s.Groups[4].Value;
+                    Section.IsKeyDefined = !(Section.Key.Length == 0);
+                    SectionList.Add(Section);
                 }
                 else if (SectionList.Count == 0) continue;
                 if(!HasParam)
