@@ -115,7 +115,7 @@ namespace kITUPTester
             // Complex Preset Mechanism
             if (IsComplexPreset)
             {
-                // Compare preset possibly changed during running of 1kITUP
+                // Compare preset possibly changed during running of kITUP
                 bool resultC = CompareFiles(Cpreset, preset);
                 TestResult = TestResult && resultC;
             }
