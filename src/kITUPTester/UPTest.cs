@@ -74,8 +74,8 @@ namespace kITUPTester
         protected static bool CompareFiles(string one_file, string two_file)
         {
             if (!File.Exists(one_file) || !File.Exists(two_file)) return false;
-            List<string> one = File.ReadAllLines(one_file).ToList().Where(s => s != String.Empty).ToList();
-            List<string> two = File.ReadAllLines(two_file).ToList().Where(s => s != String.Empty).ToList();
+            List<string> one = File.ReadAllLines(one_file).Where(s => s != String.Empty).ToList();
+            List<string> two = File.ReadAllLines(two_file).Where(s => s != String.Empty).ToList();
             if (one.Count != two.Count) return false;
             for (int i = 0; i < one.Count; i++) if (one[i] != two[i]) return false;
             return true;
